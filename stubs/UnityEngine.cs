@@ -396,19 +396,16 @@ namespace UnityEngine
         // The properties set on the material, by name.
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
+        // Nothing is drawn, so the shader is not kept.
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
         public Material(Material source)
         {
-            shader = source.shader;
             name = source.name;
             properties = new Dictionary<string, object>(source.properties);
         }
-
-        public Shader shader { get; }
 
         public bool HasProperty(string name) => properties.ContainsKey(name);
 
