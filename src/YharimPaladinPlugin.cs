@@ -278,7 +278,7 @@ namespace YharimPaladin
                 // Looks up a renderer by object name and falls back to a fixed slot in
                 // baseRendererInfos when the name is absent.
                 Renderer Find(string goName, int fallback) =>
-                    renderers.FirstOrDefault(@as => @as && @as.gameObject.name == goName) ?? renderers[fallback];
+                    renderers.FirstOrDefault(renderer => renderer && renderer.gameObject.name == goName) ?? renderers[fallback];
                 var smr = (SkinnedMeshRenderer)Find("meshPaladinDefault", 5);
                 var swordRenderer = Find("meshPaladinDefault_Sword", 0);
                 var capeRenderer = Find("meshPaladinDefault_Cape", 1);
@@ -530,13 +530,13 @@ namespace YharimPaladin
                 var e = extras[i];
                 Transform p;
                 Matrix4x4 local;
-                if (boneMap.TryGetValue(e.parent, out var pk))
+                if (boneMap.TryGetValue(e.parent, out var parentHair))
                 {
-                    p = pk.bone;
+                    p = parentHair.bone;
                     // When the parent is an earlier hair bone, its own rest inverse times the
                     // child rest gives the child's local transform; this requires the parent to
                     // come before the child in extras.
-                    local = pk.rest.inverse * e.rest;
+                    local = parentHair.rest.inverse * e.rest;
                 }
                 else
                 {
