@@ -124,7 +124,7 @@ namespace YharimPaladin
             var beam = Projectiles.swordBeamProjectile;
             if (beam)
             {
-                GameObject ghost = null;
+                GameObject ghost;
                 var skinInfo = Effects.GetSkinInfo(NameToken);
                 // Use the beam ghost from the registered skin info when it carries one; otherwise
                 // clone the default ghost and recolour it.
@@ -294,13 +294,13 @@ namespace YharimPaladin
                 string suffix = highPoly.Value ? "full" : "low";
                 var bodyMesh = LoadMesh($"YharimBody_{suffix}.yhm", "YharimBody", bindposes, true, out ExtraBone[] bodyExtras);
                 // Sword extras are read and then ignored; the sword keeps only the base bindposes.
-                var swordMesh = LoadMesh($"YharimSword_{suffix}.yhm", "YharimSword", bindposes, false, out var extras);
+                var swordMesh = LoadMesh($"YharimSword_{suffix}.yhm", "YharimSword", bindposes, false, out _);
                 // The display prefab gets its own rig so the selection screen shows the hair bones
                 // as well.
                 SetupHairRig(modelRoot, bodyMesh, bindposes, bodyExtras);
-                if (PaladinMod.Modules.Prefabs.paladinDisplayPrefab)
+                if (Prefabs.paladinDisplayPrefab)
                 {
-                    SetupHairRig(PaladinMod.Modules.Prefabs.paladinDisplayPrefab, bodyMesh, bindposes, bodyExtras);
+                    SetupHairRig(Prefabs.paladinDisplayPrefab, bodyMesh, bindposes, bodyExtras);
                 }
 
                 var material = CreateMaterial();
@@ -597,7 +597,7 @@ namespace YharimPaladin
         }
     }
 
-    public class YharimHairRig : UnityEngine.MonoBehaviour
+    public class YharimHairRig : MonoBehaviour
     {
         public SkinnedMeshRenderer smr;
         public Transform[] baseBones;
